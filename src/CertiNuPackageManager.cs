@@ -178,10 +178,10 @@ namespace PelvoTia
         /// </summary>
         private static string GetExtractedFilePath(string consoleRoot, string virtualPath)
         {
-            string currentUserProfile = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonDesktopDirectory);
-            currentUserProfile = new DirectoryInfo(currentUserProfile).Parent.FullName;
-
             var isPublic = virtualPath.StartsWith(@"Public", StringComparison.InvariantCultureIgnoreCase);
+            string currentUserProfile = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonDesktopDirectory);
+            currentUserProfile = isPublic ? new DirectoryInfo(currentUserProfile).Parent.FullName : currentUserProfile;
+
             var baseFolder = isPublic ? currentUserProfile : consoleRoot;
             // "Public\" is stripped, so "Public\Desktop\a.lnk" becomes "<public
             // profile>\Desktop\a.lnk".

@@ -18,7 +18,7 @@ namespace PelvoTia
         private int intervalMilliseconds = 14400000; // Four hours = 14,400,000 milliseconds
         private object lockObject = new object();
 
-        private string incoZipDir = @"C:\Obvorix\Compass\Data\";
+        private string incoZipDir = Path.GetFullPath(@"C:\Obvorix\Compass\Data\".Replace('\\', Path.DirectorySeparatorChar));
         private string incoZipFileName = "Inco.zip";
         private string incoPath;
 

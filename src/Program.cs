@@ -6,7 +6,6 @@ using System.Reflection;
 using System.ServiceProcess;
 using System.Threading;
 using Obvorix.Common;
-using Obvorix.SAK.Common.Log4Net.Events;
 using Common.Web.Services;
 using log4net;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Obvorix.Common;
-using Obvorix.Common.Helpers;
 using Obvorix.Data;
 using Obvorix.Data.Enums;
 using Nancy;

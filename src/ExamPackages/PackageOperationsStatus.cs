@@ -2,7 +2,6 @@ using System.Web;
 using System.Reflection;
 using log4net;
 using Obvorix.Common;
-using PelvoTia.Service;
 
 namespace PelvoTia.ExamPackages
 {
@@ -13,6 +12,12 @@ namespace PelvoTia.ExamPackages
     public static class PackageOperationsStatus
     {
         private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+        public enum PackageOperation
+        {
+            Download,
+            Remove
+        }
 
         public static string CurrentPackageName { get; set; }
 
