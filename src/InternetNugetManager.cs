@@ -873,6 +873,18 @@ namespace PelvoTia
         public static void CachePackages()
         {
             CachedPackages = Repository.GetPackages().Where(package => package.IsLatestVersion).ToList();
+            // Sizes are read from package files the repository holds; a remote feed's packages
+            // would have to be downloaded for it, so they are left out.
+            lock (_populatingFileSizeLock)
+            {
+                foreach (var package in CachedPackages.Where(package => !(package is DataServicePackage)))
+                {
+                    using (var stream = package.GetStream())
+                    {
+                        PackageFileSizes[package.Id] = stream.Length;
+                    }
+                }
+            }
         }
 
         public static void ClearCachedPackages()

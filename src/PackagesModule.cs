@@ -660,6 +660,11 @@ namespace PelvoTia
 				// The extract argument is not used here; extraction is governed by
 				// InternetNugetManager.Extract.
 				var updated = InternetNugetManager.DownloadPackageAndDependencies(package, prelease);
+				// An id that the feed lacks comes back as a null package.
+				if (updated != null && updated.Contains(null))
+				{
+					throw new InvalidOperationException("Package " + package + " was not found on " + InternetNugetManager.Repository.Source);
+				}
 				downloadstatus.Data = updated;
 				InternetNugetManager.DeleteNuGetTemp();
 			}
