@@ -62,7 +62,8 @@ namespace ConsoleStandIn
                     return JsonConvert.SerializeObject(received);
                 }
                 received.Add(method + " " + path + (body.Length > 0 ? " " + body : ""));
-                Console.WriteLine(received[received.Count - 1]);
+                var line = received[received.Count - 1];
+                Console.WriteLine(line.Length > 120 ? line.Substring(0, 120) + "..." : line);
             }
             if (method == "POST" && path == "console")
             {
