@@ -35,7 +35,7 @@ namespace PelvoTia
                 LocalRepository.AddPackage(e.Package);
                 // Extraction happens with no LAN configuration, on any LAN type other than Host,
                 // or for packages tagged System. A Host only registers non-system packages.
-                if ((ConfigManager.Instance.LANConfiguration == null || (ConfigManager.Instance.LANConfiguration != null && ConfigManager.Instance.LANConfiguration.LANType != Obvorix.Data.Enums.LanType.Host) || e.Package.Tags.Contains("System")))
+                if ((ConfigManager.Instance.LANConfiguration == null || (ConfigManager.Instance.LANConfiguration != null && ConfigManager.Instance.LANConfiguration.LANType != Obvorix.Data.Enums.LanType.Host) || e.Package.Tags?.Contains("System") == true))
                 {
                     //Possible override here if we are a host.
                     ExtractPackage(e.InstallPath, e.Package);

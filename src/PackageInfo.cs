@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.Versioning;
+using Newtonsoft.Json;
 using NuGet;
 
 namespace PelvoTia
@@ -10,14 +12,20 @@ namespace PelvoTia
     /// A package as a LAN host lists it in its AllPackages JSON. Only the Id and Version are read
     /// from the list; everything else, the package file included, comes from the host's feed.
     /// </summary>
+    [JsonObject(MemberSerialization.OptIn)]
     public class PackageInfo : IPackage
     {
         private IPackage _feedPackage;
 
+        [JsonProperty]
         public string Id { get; set; }
+        [JsonProperty]
         public SemanticVersion Version { get; set; }
 
-        private IPackage FeedPackage => _feedPackage ?? (_feedPackage = InternetNugetManager.Repository.FindPackage(Id, Version));
+        /// <summary>
+        /// Looked up through FindPackagesById(), which a LAN host's feed serves.
+        /// </summary>
+        private IPackage FeedPackage => _feedPackage ?? (_feedPackage = InternetNugetManager.Repository.FindPackagesById(Id).First(package => package.Version == Version));
 
         public string Title => FeedPackage.Title;
         public IEnumerable<string> Authors => FeedPackage.Authors;

@@ -118,7 +118,7 @@ public class StatusModule : NancyModule
               try
               {
                 // check if the package is downloaded
-                var gcoPackage = InternetNugetManager.GetPackageByID(gcoPackageID, false);
+                var gcoPackage = InternetNugetManager.DownloadedPackages.FirstOrDefault(m => m.Id == gcoPackageID);
                 // A package already downloaded at its latest version is only extracted; otherwise
                 // it is downloaded and extracted. The GCO package is always handled before the
                 // Edge package.
@@ -135,7 +135,7 @@ public class StatusModule : NancyModule
                   pm.DownloadExtractPackage(gcoPackageID, true, false);
                 }
 
-                var edgePackage = InternetNugetManager.GetPackageByID(edgePackageID, false);
+                var edgePackage = InternetNugetManager.DownloadedPackages.FirstOrDefault(m => m.Id == edgePackageID);
                 if (edgePackage?.IsLatestVersion == true)
                 {
                   // "Download" Exists, attempt to extract

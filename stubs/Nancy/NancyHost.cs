@@ -66,7 +66,8 @@ namespace Nancy
             }
             catch (Exception exception)
             {
-                context.Response = ToResponse(pipelines.OnError.Invoke(context, exception)) ?? new Response { StatusCode = HttpStatusCode.InternalServerError };
+                var handled = pipelines.OnError.Invoke(context, exception);
+                context.Response = handled == null ? new Response { StatusCode = HttpStatusCode.InternalServerError } : ToResponse(handled);
             }
             pipelines.AfterRequest.Invoke(context);
             return context;
@@ -100,13 +101,13 @@ namespace Nancy
 
         /// <summary>
         /// A Response is sent as it is, a string as text and any other model as JSON; no result
-        /// is a 404.
+        /// is an empty 200 answer.
         /// </summary>
         private static Response ToResponse(object result)
         {
             if (result == null)
             {
-                return new Response { StatusCode = HttpStatusCode.NotFound };
+                return new Response();
             }
             if (result is Response response)
             {
