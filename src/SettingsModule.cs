@@ -167,7 +167,7 @@ namespace PelvoTia
             }
             ConfigManager.Instance.CompassRestarting = true;
             ConfigManager.Instance.Save(true);
-            if (newSettings.iscompassreskin == null || !newSettings.iscompassreskin)
+            if (newSettings.iscompassreskin == null || !(bool)newSettings.iscompassreskin)
             {
                 RestartServices();
             }
@@ -401,7 +401,7 @@ namespace PelvoTia
 
         private object GetMachineLevelIESStatus(dynamic parameters)
         {
-            var fileName = Path.Combine(@"C:\Obvorix\Compass", "IESMachineLevelSetting.txt");
+            var fileName = Path.Combine(@"C:\Obvorix\Compass".Replace('\\', Path.DirectorySeparatorChar), "IESMachineLevelSetting.txt");
             var ret = "false";
             if (File.Exists(fileName))
             {

@@ -214,7 +214,8 @@ public class StatusModule : NancyModule
 
     public object GetDrives(dynamic parameters)
     {
-      return JsonConvert.SerializeObject(System.IO.DriveInfo.GetDrives().Where(drive => ( drive.DriveType == System.IO.DriveType.Removable || drive.DriveType == System.IO.DriveType.Fixed ) && drive.IsReady).ToArray());
+      // Each drive is written as .NET Framework's DriveInfo serializes itself, which Mono does not implement.
+      return JsonConvert.SerializeObject(System.IO.DriveInfo.GetDrives().Where(drive => ( drive.DriveType == System.IO.DriveType.Removable || drive.DriveType == System.IO.DriveType.Fixed ) && drive.IsReady).Select(drive => new { _name = drive.Name }).ToArray());
     }
 
     private object GetNetwork(dynamic parameters)
