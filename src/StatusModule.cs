@@ -281,6 +281,8 @@ public class StatusModule : NancyModule
           }
         }
 
+        InternetNugetManager.ClearCachedPackages();
+
         var averageDownloadSpeed = GetAverageDownloadSpeed();
 
         return new

@@ -215,3 +215,44 @@ namespace PelvoTia.Tests
         }
     }
 }
+
+namespace PelvoTia.Tests
+{
+    /// <summary>
+    /// The program's own classes used in this process, with an install folder, settings and
+    /// feed folder of their own.
+    /// </summary>
+    public static class InProcess
+    {
+        static InProcess()
+        {
+            var root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pelvotia-inprocess-" + Guid.NewGuid().ToString("N").Substring(0, 8))).FullName;
+            Install = Path.Combine(root, "Compass");
+            Feed = Directory.CreateDirectory(Path.Combine(root, "feed")).FullName;
+            Directory.CreateDirectory(Path.Combine(Install, "Data"));
+            Environment.SetEnvironmentVariable("OBVORIX_CONSOLE_LOCATION", Install);
+            var settings = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ConsoleSettings.json")));
+            settings["ServerUrls"]["URL_ConsoleUpdateServices"] = Feed;
+            File.WriteAllText(Path.Combine(Install, "Data", Obvorix.Common.ConfigManager.SettingsFileName), settings.ToString());
+            Obvorix.Common.ConfigManager.LoadConfigurationSettings(Install, Path.Combine(Install, "Data"));
+        }
+
+        public static string Install { get; }
+        public static string Feed { get; }
+
+        /// <summary>Calls a member that is not public, as the program itself calls it.</summary>
+        public static object Call(Type type, string method, object target, params object[] args)
+        {
+            try
+            {
+                return type.GetMethod(method, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Instance).Invoke(target, args);
+            }
+            catch (System.Reflection.TargetInvocationException e)
+            {
+                throw e.InnerException;
+            }
+        }
+
+        public static IPackage Package(string id, string version, string tags = null) => new DataServicePackage { Id = id, Version = version, Tags = tags };
+    }
+}

@@ -1,0 +1,254 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Microsoft.Win32;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using NuGet;
+using Xunit;
+
+namespace PelvoTia.Tests
+{
+    public class ExamFeedService : IDisposable
+    {
+        public ExamFeedService()
+        {
+            Service = new ServiceInstance();
+            var feed = Service.Feed;
+            Feeds.Make(feed, "Shared", "1.0.0", files: "Exams/Shared/lib/common.txt");
+            Feeds.Make(feed, "DepA", "1.0.0");
+            Feeds.Make(feed, "ExamA", "1.0.0", dependencies: "Shared:1.0.0,DepA:1.0.0", files: new[] { "Exams/ExamA/forms/a/form1.txt", "Exams/ExamA/forms/b/form2.txt" });
+            Feeds.Make(feed, "ExamB", "1.0.0", dependencies: "Shared:1.0.0", files: "Exams/ExamB/x/y/z.txt");
+            Feeds.Make(feed, "ITS_SB", "1.0.0.1", tags: "System", files: "gco/readme.txt");
+            foreach (var id in new[] { "ExamD", "ExamE", "ExamF" }) Feeds.Make(feed, id, "1.0.0", dependencies: "Shared:1.0.0");
+            Feeds.Make(feed, "SharedGH", "1.0.0");
+            Feeds.Make(feed, "OnlyG", "1.0.0", files: "Exams/OnlyG/deep/g.txt");
+            Feeds.Make(feed, "ExamG", "1.0.0", dependencies: "SharedGH:1.0.0,OnlyG:1.0.0");
+            Feeds.Make(feed, "ExamH", "1.0.0", dependencies: "SharedGH:1.0.0");
+            Feeds.Make(feed, "BrowserDep", "1.0.0", summary: "Browser");
+            Feeds.Make(feed, "ExamC", "1.0.0", dependencies: "BrowserDep:1.0.0,Shared:1.0.0");
+            Service.Start();
+            Service.WaitForLog("Update Ended", 2);
+            Service.WaitForLog("Completed required updates.");
+        }
+
+        public ServiceInstance Service { get; }
+
+        public void Dispose() => Service.Dispose();
+
+        public JObject WaitForDownloads(params string[] exams)
+        {
+            JObject status = null;
+            ServiceInstance.WaitFor(() =>
+            {
+                status = JObject.Parse(Service.Get("Status/currentDownload"));
+                return !(bool)status["IsDownloading"] && exams.All(exam => status["CompletedExams"].Any(done => (string)done == exam));
+            }, "downloads of " + string.Join(",", exams));
+            return status;
+        }
+
+        public static string DownloadBody(params string[] exams) =>
+            JsonConvert.SerializeObject(new { Packages = exams, IsDiagnostics = false, Extract = true });
+    }
+
+    public class ExamPackageTests : IClassFixture<ExamFeedService>
+    {
+        private readonly ExamFeedService _fixture;
+        private readonly ServiceInstance _service;
+
+        public ExamPackageTests(ExamFeedService fixture)
+        {
+            _fixture = fixture;
+            _service = fixture.Service;
+        }
+
+        private string Exams => Path.Combine(_service.Install, "Exams");
+
+        [Fact]
+        public void DownloadExtractsExamsWithDependenciesAndKeepsTheirHistory()
+        {
+            var before = JObject.Parse(_service.Get("Status/examPackageStatuses/ExamA,ExamB"));
+            var examA = before["ExamStatuses"].First(status => (string)status["MetaPackageID"] == "ExamA");
+            Assert.Equal("NotDownloaded", (string)examA["CurrentStatus"]);
+            var downloaded = JsonConvert.DeserializeObject<List<string>>(_service.Get("Packages/downloaded"));
+            var size = new[] { "ExamA", "DepA", "Shared" }.Where(id => !downloaded.Contains(id)).Sum(id => new FileInfo(Path.Combine(_service.Feed, id + ".1.0.0.nupkg")).Length);
+            Assert.Equal(size, (long)examA["DownloadSize"]);
+
+            Assert.Equal("\"Downloading Packages\"", _service.Post("Packages/download", ExamFeedService.DownloadBody("ExamA", "ExamB")));
+            var status = _fixture.WaitForDownloads("ExamA", "ExamB");
+            Assert.True((bool)status["HasCompleted"]);
+
+            Assert.True(File.Exists(Path.Combine(Exams, "ExamA", "forms", "b", "form2.txt")));
+            Assert.True(File.Exists(Path.Combine(Exams, "ExamB", "x", "y", "z.txt")));
+            Assert.True(File.Exists(Path.Combine(Exams, "Shared", "lib", "common.txt")));
+            Assert.True(File.Exists(Path.Combine(_service.Install, "SoftwareUpdate", "ExamB.1.0.0", "ExamB.1.0.0.nupkg")));
+
+            var history = JArray.Parse(File.ReadAllText(Path.Combine(_service.Install, "Data", "DownloadHistory.json")));
+            var examB = (JObject)history.Single(package => (string)package["PackageID"] == "ExamB")["History"].Last();
+            Assert.Equal("1.0.0", (string)examB["Version"]);
+            Assert.True((double)examB["SizeInMB"] > 0);
+            Assert.False(string.IsNullOrEmpty((string)examB["Hash"]));
+            foreach (var time in new[] { "DownloadStartTime", "DownloadEndTime", "ExtractionStartTime", "ExtractionEndTime" })
+            {
+                Assert.NotEqual(JTokenType.Null, examB[time].Type);
+            }
+
+            var statuses = JObject.Parse(_service.Get("Status/examPackageStatuses/ExamA,ExamB"));
+            Assert.All(statuses["ExamStatuses"], exam => Assert.Equal("Downloaded", (string)exam["CurrentStatus"]));
+            Assert.Contains("ExamB", JsonConvert.DeserializeObject<List<string>>(_service.Get("Packages/downloaded")));
+            Assert.True((int)JObject.Parse(_service.Get("Status/packages"))["Extracted"] >= 3);
+            Assert.Contains("GET console/downloadcomplete", StandIn.Received);
+        }
+
+        [Fact]
+        public void DownloadWaitAnswersPerPackageAndFailsOnlyTheMissingOne()
+        {
+            var results = JObject.Parse(_service.Post("Packages/downloadWait", ExamFeedService.DownloadBody("ExamD", "NoSuchExam")));
+            Assert.Equal(0, (int)results["ExamD"]["StatusInfo"]["ErrorCode"]);
+            Assert.Equal(1, (int)results["NoSuchExam"]["StatusInfo"]["ErrorCode"]);
+            Assert.True(File.Exists(Path.Combine(Exams, "ExamD", "ExamD.txt")));
+        }
+
+        [Fact]
+        public void InstalledExamIsReportedAndANewerFeedVersionIsAnUpdate()
+        {
+            _service.Post("Packages/downloadWait", ExamFeedService.DownloadBody("ExamE"));
+            Assert.Equal("true", _service.Post("Packages/isexaminstalled", "[\"ExamE\"]"));
+            Assert.Equal("false", _service.Post("Packages/isexaminstalled", "[\"NeverDownloaded\"]"));
+            Assert.Equal("false", _service.Post("Packages/updateexamavailable", "\"ExamE\""));
+
+            File.Delete(Path.Combine(_service.Feed, "ExamE.1.0.0.nupkg"));
+            Feeds.Make(_service.Feed, "ExamE", "1.1.0", dependencies: "Shared:1.0.0");
+            Assert.Equal("true", _service.Post("Packages/updateexamavailable", "\"ExamE\""));
+        }
+
+        [Fact]
+        public void ReinstallExamPutsBackDeletedContent()
+        {
+            _service.Post("Packages/downloadWait", ExamFeedService.DownloadBody("ExamF"));
+            var content = Path.Combine(Exams, "ExamF", "ExamF.txt");
+            File.Delete(content);
+
+            Assert.Equal("\"Downloading Packages\"", _service.Get("Packages/ReinstallExam/ExamF"));
+            ServiceInstance.WaitFor(() => File.Exists(content), "ExamF's content");
+        }
+
+        [Fact]
+        public void RemoveUninstallsTheExamAndTheDependenciesNoOtherExamUses()
+        {
+            _service.Post("Packages/downloadWait", ExamFeedService.DownloadBody("ExamG", "ExamH"));
+            Assert.True(File.Exists(Path.Combine(Exams, "OnlyG", "deep", "g.txt")));
+
+            var answer = _service.Send("POST", "Packages/remove", "[\"ExamG\"]");
+            Assert.Equal(202, answer.Status);
+            Assert.Equal("Removing Exam Content", answer.Reason);
+            JObject status = null;
+            ServiceInstance.WaitFor(() => !(bool)(status = JObject.Parse(_service.Get("Status/packageOperationStatus")))["Active"], "the removal");
+            Assert.Equal("Remove", (string)status["CurrentPackageOperation"]);
+            Assert.Equal(0, (int)status["ExamsInCurrentTask"]);
+
+            Assert.False(Directory.Exists(Path.Combine(Exams, "ExamG")));
+            Assert.False(Directory.Exists(Path.Combine(Exams, "OnlyG")));
+            Assert.True(File.Exists(Path.Combine(Exams, "SharedGH", "SharedGH.txt")));
+            Assert.True(File.Exists(Path.Combine(Exams, "ExamH", "ExamH.txt")));
+            var downloaded = JsonConvert.DeserializeObject<List<string>>(_service.Get("Packages/downloaded"));
+            Assert.DoesNotContain("ExamG", downloaded);
+            Assert.Contains("SharedGH", downloaded);
+        }
+
+        [Fact]
+        public void ExamWithRegistryDataTakesOnlyTheDependenciesWhoseApplicationIsInstalled()
+        {
+            var application = Directory.CreateDirectory(Path.Combine(_service.Root, "browser")).FullName;
+            var registryData = JsonConvert.SerializeObject(new Dictionary<string, object>
+            {
+                ["proc"] = new[] { new { Type = "Browser", RegData = new[] { new { Path = @"HKEY_LOCAL_MACHINE\SOFTWARE\Vendor", Subkey = "InstallPath" } } } }
+            });
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(_service.Root, "registry"));
+            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Vendor"))
+            {
+                key.SetValue("InstallPath", application);
+                key.Flush();
+            }
+
+            var exam = "ExamC|" + registryData + "|proc.exe";
+            var results = JObject.Parse(_service.Post("Packages/downloadWait", ExamFeedService.DownloadBody(exam)));
+            Assert.DoesNotContain("BrowserDep", results[exam]["Data"].Select(package => (string)package["Id"]));
+
+            File.WriteAllText(Path.Combine(application, "proc.exe"), "");
+            results = JObject.Parse(_service.Post("Packages/downloadWait", ExamFeedService.DownloadBody(exam)));
+            Assert.Contains("BrowserDep", results[exam]["Data"].Select(package => (string)package["Id"]));
+            Assert.True(File.Exists(Path.Combine(Exams, "BrowserDep", "BrowserDep.txt")));
+        }
+    }
+}
+
+namespace PelvoTia.Tests
+{
+    public class ExamPackageRuleTests
+    {
+        public ExamPackageRuleTests()
+        {
+            Assert.NotNull(InProcess.Feed);
+        }
+
+        [Fact]
+        public void RemovingKeepsADependencyThatAnExamNotBeingRemovedStillUses()
+        {
+            var reverseDependencies = new Dictionary<string, List<string>>
+            {
+                ["Shared"] = new List<string> { "ExamA", "ExamB" },
+                ["OnlyA"] = new List<string> { "ExamA" },
+                ["ExamA"] = new List<string>(),
+                ["ExamB"] = new List<string>(),
+                ["Loose"] = new List<string>()
+            };
+            var toRemove = new List<string> { "ExamA", "Shared", "OnlyA" };
+            Func<string, bool> isLocalDependency = id => (bool)InProcess.Call(typeof(InternetNugetManager), "PackageIsLocalDependency", null, id, reverseDependencies, toRemove);
+
+            Assert.True(isLocalDependency("Shared"));
+            Assert.False(isLocalDependency("OnlyA"));
+            Assert.False(isLocalDependency("ExamA"));
+            Assert.True(isLocalDependency("Loose"));
+        }
+
+        [Fact]
+        public void AnExamDownloadsOnlyPackagesNotDownloadedAtTheSameOrANewerVersion()
+        {
+            Feeds.Make(InProcess.Feed, "VDep", "1.0.0");
+            Feeds.Make(InProcess.Feed, "VExam", "1.0.0", dependencies: "VDep:1.0.0");
+            Func<IPackage[], string> toDownload = downloaded =>
+                string.Join(",", new ExamPackage("VExam", downloaded.ToList()).PackagesToDownload.Select(package => package.Id));
+
+            Assert.Equal("VDep,VExam", toDownload(new IPackage[0]));
+            Assert.Equal("VExam", toDownload(new[] { InProcess.Package("VDep", "1.0.0") }));
+            Assert.Equal("VDep,VExam", toDownload(new[] { InProcess.Package("VDep", "0.9.0") }));
+            Assert.Equal("", toDownload(new[] { InProcess.Package("VDep", "2.0.0"), InProcess.Package("VExam", "1.0.0") }));
+        }
+
+        [Fact]
+        public void HistoryKeepsEachInstalledVersionUntilItIsRemoved()
+        {
+            InternetNugetManager.AppVersionData["HExam"] = "{}|proc.exe";
+            foreach (var version in new[] { "1.0.0", "1.1.0" })
+            {
+                var args = new NuGet.PackageOperationEventArgs(InProcess.Package("HExam", version, "Exam"), null, InProcess.Install);
+                PackageUtilities.InstallStarted(null, args);
+                PackageUtilities.InstallCompleted(null, args);
+            }
+            var record = PackageUtilities.PackageDownloadStatistics.Single(stat => stat.PackageID == "HExam");
+            Assert.Equal("{}|proc.exe", record.AppData);
+            Assert.Equal("Exam", record.Tags);
+            Assert.Equal(new[] { "1.0.0", "1.1.0" }, record.History.Select(history => history.Version));
+            Assert.All(record.History, history => Assert.True(history.DownloadEndTime >= history.DownloadStartTime));
+
+            PackageUtilities.RemoveCompleted(InProcess.Package("HExam", "1.0.0"));
+            Assert.Equal("1.1.0", record.History.Single().Version);
+            Assert.Contains("\"1.1.0\"", File.ReadAllText(PackageUtilities.HistoryFile));
+
+            PackageUtilities.RemoveCompleted(InProcess.Package("HExam", "1.1.0"));
+            Assert.DoesNotContain(PackageUtilities.PackageDownloadStatistics, stat => stat.PackageID == "HExam");
+        }
+    }
+}
