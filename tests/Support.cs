@@ -60,6 +60,7 @@ namespace PelvoTia.Tests
                 RedirectStandardError = true
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables.Remove("OBVORIX_CONSOLE_LOCATION");
             info.EnvironmentVariables["OBVORIX_CONSOLE_URL"] = StandIn.ConsoleUrl;
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Root, "registry");
             _process = Process.Start(info);
@@ -88,6 +89,7 @@ namespace PelvoTia.Tests
             {
                 _process.Kill();
             }
+            try { Directory.Delete(Root, true); } catch (IOException) { }
         }
 
         public void WaitForLog(string text, int count = 1, int seconds = 60)
@@ -203,11 +205,13 @@ namespace PelvoTia.Tests
                 builder.DependencySets.Add(new PackageDependencySet(null, dependencies.Split(',').Select(dependency =>
                     new PackageDependency(dependency.Split(':')[0], VersionUtility.ParseVersionSpec(dependency.Split(':')[1])))));
             }
+            // A file given as "target=source" is copied from the source file.
             foreach (var file in files.DefaultIfEmpty("Exams/" + id + "/" + id + ".txt"))
             {
-                var source = Path.GetTempFileName();
-                File.WriteAllText(source, id + " " + version + " " + file);
-                builder.Files.Add(new PhysicalPackageFile { SourcePath = source, TargetPath = file });
+                var parts = file.Split('=');
+                var source = parts.Length > 1 ? parts[1] : Path.GetTempFileName();
+                if (parts.Length == 1) File.WriteAllText(source, id + " " + version + " " + file);
+                builder.Files.Add(new PhysicalPackageFile { SourcePath = source, TargetPath = parts[0] });
             }
             var path = Path.Combine(feed, id + "." + version + ".nupkg");
             using (var stream = File.Create(path)) builder.Save(stream);
