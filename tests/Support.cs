@@ -44,7 +44,20 @@ namespace PelvoTia.Tests
         public string Install => Path.Combine(Root, "C:", "Obvorix", "Compass");
         public string SettingsFile => Path.Combine(Install, "Data", "ConsoleSettings.json");
         public string LogFile => Path.Combine(Install, "Logs", "PelvoTia.log");
-        public JObject Settings => JObject.Parse(File.ReadAllText(SettingsFile));
+        /// <summary>The settings file, read again while the service is rewriting it.</summary>
+        public JObject Settings
+        {
+            get
+            {
+                JObject settings = null;
+                WaitFor(() =>
+                {
+                    try { settings = JObject.Parse(ReadShared(SettingsFile)); return true; }
+                    catch (JsonReaderException) { return false; }
+                }, "a whole settings file");
+                return settings;
+            }
+        }
         public string Log => File.Exists(LogFile) ? ReadShared(LogFile) : "";
         public bool HasExited => _process.HasExited;
         public StringBuilder Output { get; } = new StringBuilder();
