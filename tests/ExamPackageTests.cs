@@ -10,12 +10,10 @@ using Xunit;
 
 namespace PelvoTia.Tests
 {
-    public class ExamFeedService : IDisposable
+    public class ExamFeedService : StartedService
     {
-        public ExamFeedService()
+        public ExamFeedService() : base(feed =>
         {
-            Service = new ServiceInstance();
-            var feed = Service.Feed;
             Feeds.Make(feed, "Shared", "1.0.0", files: "Exams/Shared/lib/common.txt");
             Feeds.Make(feed, "DepA", "1.0.0");
             Feeds.Make(feed, "ExamA", "1.0.0", dependencies: "Shared:1.0.0,DepA:1.0.0", files: new[] { "Exams/ExamA/forms/a/form1.txt", "Exams/ExamA/forms/b/form2.txt" });
@@ -28,14 +26,10 @@ namespace PelvoTia.Tests
             Feeds.Make(feed, "ExamH", "1.0.0", dependencies: "SharedGH:1.0.0");
             Feeds.Make(feed, "BrowserDep", "1.0.0", summary: "Browser");
             Feeds.Make(feed, "ExamC", "1.0.0", dependencies: "BrowserDep:1.0.0,Shared:1.0.0");
-            Service.Start();
-            Service.WaitForLog("Update Ended", 2);
+        })
+        {
             Service.WaitForLog("Completed required updates.");
         }
-
-        public ServiceInstance Service { get; }
-
-        public void Dispose() => Service.Dispose();
 
         public JObject WaitForDownloads(params string[] exams)
         {

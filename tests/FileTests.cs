@@ -9,20 +9,15 @@ using Xunit;
 
 namespace PelvoTia.Tests
 {
-    public class FileService : IDisposable
+    public class FileService : StartedService
     {
-        public FileService()
+        public FileService() : base(feed =>
         {
-            Service = new ServiceInstance();
-            Feeds.Make(Service.Feed, "Compass", "1.0.0.9", tags: "System", files: "Compass.txt");
-            Feeds.Make(Service.Feed, "FExam", "1.0.0", files: "Exams/FExam/f/f.txt");
-            Service.Start();
-            Service.WaitForLog("Update Ended", 2);
+            Feeds.Make(feed, "Compass", "1.0.0.9", tags: "System", files: "Compass.txt");
+            Feeds.Make(feed, "FExam", "1.0.0", files: "Exams/FExam/f/f.txt");
+        })
+        {
         }
-
-        public ServiceInstance Service { get; }
-
-        public void Dispose() => Service.Dispose();
     }
 
     public class FileTests : IClassFixture<FileService>

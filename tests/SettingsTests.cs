@@ -7,20 +7,15 @@ using Xunit;
 
 namespace PelvoTia.Tests
 {
-    public class SettingsService : IDisposable
+    public class SettingsService : StartedService
     {
-        public SettingsService()
+        public SettingsService() : base(feed =>
         {
-            Service = new ServiceInstance();
-            Feeds.Make(Service.Feed, "ObvorixUpdateService", "1.0.0.9", tags: "System", files: "svc/svc.txt");
-            Feeds.Make(Service.Feed, "Compass", "1.0.0.9", tags: "System", files: "Compass.txt");
-            Service.Start();
-            Service.WaitForLog("Update Ended", 2);
+            Feeds.Make(feed, "ObvorixUpdateService", "1.0.0.9", tags: "System", files: "svc/svc.txt");
+            Feeds.Make(feed, "Compass", "1.0.0.9", tags: "System", files: "Compass.txt");
+        })
+        {
         }
-
-        public ServiceInstance Service { get; }
-
-        public void Dispose() => Service.Dispose();
     }
 
     public class SettingsTests : IClassFixture<SettingsService>

@@ -176,6 +176,22 @@ namespace PelvoTia.Tests
         }
     }
 
+    /// <summary>A service shared by a test class, started on a feed that the class fills.</summary>
+    public abstract class StartedService : IDisposable
+    {
+        protected StartedService(Action<string> fillFeed)
+        {
+            Service = new ServiceInstance();
+            fillFeed(Service.Feed);
+            Service.Start();
+            Service.WaitForLog("Update Ended", 2);
+        }
+
+        public ServiceInstance Service { get; }
+
+        public void Dispose() => Service.Dispose();
+    }
+
     public class HttpAnswer
     {
         public int Status { get; set; }
