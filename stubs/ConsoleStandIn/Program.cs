@@ -48,11 +48,6 @@ namespace ConsoleStandIn
             }
         }
 
-        public void Stop()
-        {
-            listener.Stop();
-        }
-
         private string Answer(string method, string path, string body)
         {
             lock (received)

@@ -86,8 +86,6 @@ namespace Nancy
         public Request Request { get; set; }
 
         public Response Response { get; set; }
-
-        public dynamic Parameters { get; set; }
     }
 
     public class Response
@@ -151,8 +149,6 @@ namespace Nancy
         }
 
         public object Value { get; }
-
-        public bool HasValue => Value != null;
 
         public override string ToString()
         {

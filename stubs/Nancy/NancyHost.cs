@@ -60,7 +60,6 @@ namespace Nancy
                         parameters[capture.Key] = capture.Value;
                     }
                     match.module.Context = context;
-                    context.Parameters = parameters;
                     context.Response = ToResponse(match.Value(parameters, CancellationToken.None).GetAwaiter().GetResult());
                 }
             }
@@ -126,7 +125,7 @@ namespace Nancy
 
 namespace Nancy.Hosting.Self
 {
-    public class NancyHost : IDisposable
+    public class NancyHost
     {
         private readonly HttpListener listener = new HttpListener();
 
@@ -142,20 +141,6 @@ namespace Nancy.Hosting.Self
         {
             listener.Start();
             new Thread(Listen) { IsBackground = true }.Start();
-        }
-
-        public void Stop()
-        {
-            if (listener.IsListening)
-            {
-                listener.Stop();
-            }
-        }
-
-        public void Dispose()
-        {
-            Stop();
-            listener.Close();
         }
 
         private void Listen()
