@@ -40,7 +40,7 @@ namespace PelvoTia.Tests
                 var schedule = service.Settings["UpdateSettings"];
                 Assert.Equal(TimeSpan.FromDays(1).TotalSeconds, ((DateTime)schedule["NextUpdate"] - (DateTime)schedule["LastUpdate"]).TotalSeconds, 3);
                 Assert.True((DateTime)schedule["LastReqUpdate"] > DateTime.Now.AddMinutes(-5));
-                Assert.Contains(StandIn.Received, request => request.StartsWith("POST metrics/downloads") && request.Contains("ReqPkg"));
+                Assert.Contains(StandIn.Received, request => request.StartsWith("POST metrics/downloads") && request.Contains(JsonConvert.ToString(service.Feed)));
             }
         }
 
