@@ -121,7 +121,15 @@ namespace PelvoTia.Tests
 
         public string TryGet(string path)
         {
-            try { return Get(path); } catch (WebException) { return null; }
+            try
+            {
+                var answer = Send("GET", path, null);
+                return answer.Status == 200 ? answer.Body : null;
+            }
+            catch (WebException)
+            {
+                return null;
+            }
         }
 
         public HttpAnswer Send(string method, string path, string body)
@@ -141,9 +149,7 @@ namespace PelvoTia.Tests
             using (response)
             using (var reader = new StreamReader(response.GetResponseStream()))
             {
-                var answer = new HttpAnswer { Status = (int)response.StatusCode, Reason = response.StatusDescription, Headers = response.Headers, Body = reader.ReadToEnd() };
-                if (answer.Status >= 400 && method == "GET" && path == "ServerIsRunning") throw new WebException(answer.Body);
-                return answer;
+                return new HttpAnswer { Status = (int)response.StatusCode, Reason = response.StatusDescription, Headers = response.Headers, Body = reader.ReadToEnd() };
             }
         }
 

@@ -58,17 +58,13 @@ namespace Obvorix.Common
         }
 
         /// <summary>
-        /// Writes the configuration to the settings file it was loaded from; with keepBackup the
-        /// previous file is kept beside it as .bak.
+        /// Writes the configuration to the settings file it was loaded from. The flag that the
+        /// callers pass changes nothing in this stand-in.
         /// </summary>
-        public void Save(bool keepBackup = false)
+        public void Save(bool flag = false)
         {
             lock (SaveLock)
             {
-                if (keepBackup && File.Exists(settingsFile))
-                {
-                    File.Copy(settingsFile, settingsFile + ".bak", true);
-                }
                 File.WriteAllText(settingsFile, JsonConvert.SerializeObject(this, Formatting.Indented));
             }
         }
