@@ -238,7 +238,7 @@ namespace PelvoTia
                 }
                 try
                 {
-                    return Repository.Search("Required", false).OrderByDescending(package => package.Version).DistinctBy(package => package.Id).Where(package => package.IsLatestVersion && package.Tags.Contains("Required")).Where(package => package.Tags.Split(' ').Contains("Required")).ToList();
+                    return Repository.Search("Required", false).OrderByDescending(package => package.Version).DistinctBy(package => package.Id).Where(package => package.IsLatestVersion && package.Tags?.Contains("Required") == true).Where(package => package.Tags.Split(' ').Contains("Required")).ToList();
                 }
                 catch (Exception e)
                 {
@@ -650,7 +650,7 @@ namespace PelvoTia
         /// <param name="package">Package to delete.</param>
         internal static void DeleteLocalPackage(IPackage package)
         {
-            foreach (string dir in Directory.GetDirectories(SoftwareUpdatePath, package.Id + "*", SearchOption.TopDirectoryOnly))
+            foreach (string dir in Directory.GetDirectories(SoftwareUpdatePath, package.Id + ".*", SearchOption.TopDirectoryOnly))
             {
                 InputOutputOperations.DeleteDirectory(dir, true);
             }

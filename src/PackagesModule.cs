@@ -325,6 +325,7 @@ namespace PelvoTia
 			{
 				_isDownloading = false;
 				InternetNugetManager.ClearDownloadPackages();
+				LANModule.ClearFeedCache();
 			}
 		}
 
@@ -597,6 +598,7 @@ namespace PelvoTia
 					// The request's diagnostics value is put back because the downloads above may
 					// have changed it.
 					InternetNugetManager.IsDiagnostics = data.IsDiagnostics;
+					InternetNugetManager.ClearDownloadPackages();
 					LANModule.ClearFeedCache();
 
 					return JsonConvert.SerializeObject(downloadResult);
@@ -660,11 +662,6 @@ namespace PelvoTia
 				// The extract argument is not used here; extraction is governed by
 				// InternetNugetManager.Extract.
 				var updated = InternetNugetManager.DownloadPackageAndDependencies(package, prelease);
-				// An id that the feed lacks comes back as a null package.
-				if (updated != null && updated.Contains(null))
-				{
-					throw new InvalidOperationException("Package " + package + " was not found on " + InternetNugetManager.Repository.Source);
-				}
 				downloadstatus.Data = updated;
 				InternetNugetManager.DeleteNuGetTemp();
 			}

@@ -163,8 +163,9 @@ namespace PelvoTia
                     _updateTimer = new Timer(interval);
                     _updateTimer.Elapsed += OnTimedEvent;
                     _updateTimer.AutoReset = true;
-                    // Tells InitializeSchedule to report this aligned interval once as NextUpdate
-                    // before it switches the timer to UpdateInterval.
+                    // Until this aligned tick, InitializeSchedule reports its interval as
+                    // NextUpdate; the tick clears the flag, and the timer is then switched to
+                    // UpdateInterval.
                     UpdateFirst = true;
                 }
                 _updateTimer.Enabled = true;
@@ -173,6 +174,7 @@ namespace PelvoTia
 
         private static void OnTimedEvent(object souce, ElapsedEventArgs e)
         {
+            UpdateFirst = false;
             Update(null);
         }
 
@@ -525,7 +527,6 @@ namespace PelvoTia
                     if (UpdateFirst)
                     {
                         ConfigManager.Instance.UpdateSettings.NextUpdate = DateTime.Now + TimeSpan.FromMilliseconds(_updateTimer.Interval);
-                        UpdateFirst = false;
                     }
                     else
                     {

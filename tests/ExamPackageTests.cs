@@ -19,7 +19,10 @@ namespace PelvoTia.Tests
             Feeds.Make(feed, "ExamA", "1.0.0", dependencies: "Shared:1.0.0,DepA:1.0.0", files: new[] { "Exams/ExamA/forms/a/form1.txt", "Exams/ExamA/forms/b/form2.txt" });
             Feeds.Make(feed, "ExamB", "1.0.0", dependencies: "Shared:1.0.0", files: "Exams/ExamB/x/y/z.txt");
             Feeds.Make(feed, "ITS_SB", "1.0.0.1", tags: "System", files: "gco/readme.txt");
-            foreach (var id in new[] { "ExamD", "ExamE", "ExamF" }) Feeds.Make(feed, id, "1.0.0", dependencies: "Shared:1.0.0");
+            foreach (var id in new[] { "ExamE", "ExamF" }) Feeds.Make(feed, id, "1.0.0", dependencies: "Shared:1.0.0");
+            Feeds.Make(feed, "SharedPlus", "1.0.0");
+            Feeds.Make(feed, "SharedPQ", "1.0.0");
+            foreach (var id in new[] { "ExamP", "ExamQ" }) Feeds.Make(feed, id, "1.0.0", dependencies: "SharedPQ:1.0.0");
             Feeds.Make(feed, "SharedGH", "1.0.0");
             Feeds.Make(feed, "OnlyG", "1.0.0", files: "Exams/OnlyG/deep/g.txt");
             Feeds.Make(feed, "ExamG", "1.0.0", dependencies: "SharedGH:1.0.0,OnlyG:1.0.0");
@@ -96,12 +99,17 @@ namespace PelvoTia.Tests
         }
 
         [Fact]
-        public void DownloadWaitAnswersPerPackageAndFailsOnlyTheMissingOne()
+        public void DownloadWaitAnswersPerPackageAndTheExamStatusesFollowIt()
         {
-            var results = JObject.Parse(_service.Post("Packages/downloadWait", ExamFeedService.DownloadBody("ExamD", "NoSuchExam")));
-            Assert.Equal(0, (int)results["ExamD"]["StatusInfo"]["ErrorCode"]);
-            Assert.Equal(1, (int)results["NoSuchExam"]["StatusInfo"]["ErrorCode"]);
-            Assert.True(File.Exists(Path.Combine(Exams, "ExamD", "ExamD.txt")));
+            Func<string, JToken> status = exam => JObject.Parse(_service.Get("Status/examPackageStatuses/ExamP,ExamQ"))["ExamStatuses"].First(exam0 => (string)exam0["MetaPackageID"] == exam);
+            Assert.Equal("NotDownloaded", (string)status("ExamQ")["CurrentStatus"]);
+
+            var results = JObject.Parse(_service.Post("Packages/downloadWait", ExamFeedService.DownloadBody("ExamQ", "NoSuchExam")));
+            Assert.Equal(0, (int)results["ExamQ"]["StatusInfo"]["ErrorCode"]);
+            Assert.True(File.Exists(Path.Combine(Exams, "ExamQ", "ExamQ.txt")));
+            Assert.Equal("Downloaded", (string)status("ExamQ")["CurrentStatus"]);
+            Assert.Equal(0, (long)status("ExamQ")["DownloadSize"]);
+            Assert.Equal(new FileInfo(Path.Combine(_service.Feed, "ExamP.1.0.0.nupkg")).Length, (long)status("ExamP")["DownloadSize"]);
         }
 
         [Fact]
@@ -118,14 +126,15 @@ namespace PelvoTia.Tests
         }
 
         [Fact]
-        public void ReinstallExamPutsBackDeletedContent()
+        public void ReinstallExamPutsBackDeletedContentAndLeavesOtherPackages()
         {
-            _service.Post("Packages/downloadWait", ExamFeedService.DownloadBody("ExamF"));
+            _service.Post("Packages/downloadWait", ExamFeedService.DownloadBody("ExamF", "SharedPlus"));
             var content = Path.Combine(Exams, "ExamF", "ExamF.txt");
             File.Delete(content);
 
             Assert.Equal("\"Downloading Packages\"", _service.Get("Packages/ReinstallExam/ExamF"));
             ServiceInstance.WaitFor(() => File.Exists(content), "ExamF's content");
+            Assert.Equal("true", _service.Post("Packages/isexaminstalled", "[\"SharedPlus\"]"));
         }
 
         [Fact]

@@ -34,6 +34,8 @@ namespace PelvoTia.Tests
                 Feeds.Make(host.Feed, "Shared", "1.0.0");
                 Feeds.Make(host.Feed, "ExamA", "1.0.0", dependencies: "Shared:1.0.0", files: "Exams/ExamA/a/b.txt");
                 Feeds.Make(host.Feed, "ExamB", "1.0.0", dependencies: "Shared:1.0.0");
+                client.Start();
+                client.WaitForLog("Unable to connect to server. Can not update at this time.");
                 host.Start();
                 host.WaitForLog("Updated the package hashes.");
                 Assert.Contains("listening to:", host.Log);
@@ -56,16 +58,18 @@ namespace PelvoTia.Tests
                 Assert.Equal("{\"d\":\"False\"}", web.DownloadString(feedUrl + "/ServerIsUpdating"));
                 Assert.Equal("http://127.0.0.1:" + port, (string)JObject.Parse(host.Get("LANConfig"))["ClientUrl"]);
 
-                client.Start();
-                ServiceInstance.WaitFor(() => File.Exists(Path.Combine(client.Install, "Exams", "ExamA", "a", "b.txt")) && File.Exists(Path.Combine(client.Install, "Exams", "ExamB", "ExamB.txt")), "the client's install");
-                ServiceInstance.WaitFor(() => client.Get("Packages/updatelan") == "true", "the client's downloads");
+                var examA = Path.Combine(client.Install, "Exams", "ExamA", "a", "b.txt");
+                ServiceInstance.WaitFor(() => client.Get("Packages/updatelan") == "true" && File.Exists(examA) && File.Exists(Path.Combine(client.Install, "Exams", "ExamB", "ExamB.txt")), "the client's install");
                 var installs = ServiceInstance.Count(client.Log, "Installing new package");
                 Assert.Equal("true", client.Get("Packages/updatelan"));
                 Assert.Equal(installs, ServiceInstance.Count(client.Log, "Installing new package"));
                 Assert.Contains("ExamB", client.Get("Packages/downloaded"));
 
-                host.Stop();
-                client.WaitForLog("Unable to connect to server. Can not update at this time.");
+                File.Delete(Path.Combine(host.Feed, "ExamA.1.0.0.nupkg"));
+                Feeds.Make(host.Feed, "ExamA", "1.1.0", dependencies: "Shared:1.0.0", files: "Exams/ExamA/a/b.txt");
+                host.Post("Packages/update", "");
+                Assert.Contains("<d:Version>1.1.0</d:Version>", web.DownloadString(feedUrl + "/FindPackagesById()?id='ExamA'"));
+                ServiceInstance.WaitFor(() => client.Get("Packages/updatelan") == "true" && File.Exists(examA) && ServiceInstance.ReadShared(examA).StartsWith("ExamA 1.1.0"), "the client's update");
             }
         }
     }

@@ -27,6 +27,7 @@ namespace PelvoTia.Tests
                 Feeds.Make(service.Feed, "ITS_SB", "1.0.0.1", tags: "System", files: "gco/gco.txt");
                 Feeds.Make(service.Feed, "Compass", "1.0.0.5", tags: "System", files: "Compass.txt");
                 Feeds.Make(service.Feed, "ReqPkg", "2.0.0", tags: "Required");
+                Feeds.Make(service.Feed, "RequiredReading", "1.0.0");
                 service.Start();
                 service.WaitForLog("Update Ended", 2);
                 service.WaitForLog("Completed required updates.");
@@ -36,6 +37,7 @@ namespace PelvoTia.Tests
                 Assert.True(Installed(service, "ITS_SB.1.0.0.1"));
                 Assert.True(Installed(service, "Compass.1.0.0.5"));
                 Assert.True(Installed(service, "ReqPkg.2.0.0"));
+                Assert.False(Installed(service, "RequiredReading.1.0.0"));
 
                 var schedule = service.Settings["UpdateSettings"];
                 Assert.Equal(TimeSpan.FromDays(1).TotalSeconds, ((DateTime)schedule["NextUpdate"] - (DateTime)schedule["LastUpdate"]).TotalSeconds, 3);
@@ -47,7 +49,11 @@ namespace PelvoTia.Tests
         [Fact]
         public void TimerRunsAnUpdateOnEachTickButNoneWhileAnExamRuns()
         {
-            using (var service = new ServiceInstance(settings => settings["UpdateSettings"]["UpdateInterval"] = "00:00:02"))
+            using (var service = new ServiceInstance(settings =>
+            {
+                settings["UpdateSettings"]["UpdateInterval"] = "00:00:02";
+                settings["UpdateSettings"]["UpdateTime"] = "00:00:01";
+            }))
             {
                 service.Start();
                 service.WaitForLog("Update Started", 4);
@@ -60,6 +66,25 @@ namespace PelvoTia.Tests
                 {
                     StandIn.SetExamRunning(false);
                 }
+            }
+        }
+
+        [Fact]
+        public void FirstScheduledUpdateComesAtTheUpdateTimeAndTheNextOneADayLater()
+        {
+            var now = DateTime.Now.AddSeconds(20);
+            var updateTime = now.Date + new TimeSpan(now.Hour, now.Minute, now.Second);
+            if (updateTime.Date != DateTime.Today)
+            {
+                return;
+            }
+            using (var service = new ServiceInstance(settings => settings["UpdateSettings"]["UpdateTime"] = updateTime.ToString("HH:mm:ss")))
+            {
+                service.Start();
+                service.WaitForLog("Update Ended", 3);
+                Assert.True(DateTime.Now >= updateTime);
+                var schedule = service.Settings["UpdateSettings"];
+                Assert.InRange(((DateTime)schedule["NextUpdate"] - updateTime.AddDays(1)).TotalSeconds, 0, 5);
             }
         }
 

@@ -79,12 +79,16 @@ namespace Common
             return Dns.GetHostAddresses(hostOrAddress).Where(ip => ip.AddressFamily == AddressFamily.InterNetwork).Select(ip => ip.ToString()).ToArray();
         }
 
-        /// <summary>The first address of the given server that accepts a connection on the port, or null.</summary>
+        /// <summary>
+        /// The first address of the given server that accepts a connection on the port, else its
+        /// first address whether or not it answers now; null when the name resolves to nothing.
+        /// </summary>
         public static string GetActiveServerIP(string serverAddress, int port)
         {
             try
             {
-                return GetIPAdress(serverAddress).FirstOrDefault(ip => CanTalkToServer(ip, port));
+                var addresses = GetIPAdress(serverAddress);
+                return addresses.FirstOrDefault(ip => CanTalkToServer(ip, port)) ?? addresses.FirstOrDefault();
             }
             catch (SocketException)
             {
