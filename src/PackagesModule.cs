@@ -325,6 +325,8 @@ namespace PelvoTia
 			{
 				_isDownloading = false;
 				InternetNugetManager.ClearDownloadPackages();
+				// The feed cache is cleared after packages change so that LAN clients see the new
+				// versions.
 				LANModule.ClearFeedCache();
 			}
 		}

@@ -433,9 +433,6 @@ namespace PelvoTia
                             CheckForUpdateServiceUpdate(packages);
                             Log.Info("Attempting to update all packages.");
                             packages.UpdateAllPackages(systemDefaults, false);
-                            // The feed cache is cleared after packages change so that LAN clients
-                            // see the new versions.
-                            LANModule.ClearFeedCache();
                             if (ConfigManager.Instance != null && ConfigManager.Instance.LANConfiguration != null && ConfigManager.Instance.LANConfiguration.LANType.GetValueOrDefault() == LanType.Host)
                             {
                                 InternetNugetManager.DownloadMigratedPackages();

@@ -96,7 +96,7 @@ namespace Common.Web.Services
             var address = LanHelper.GetActiveServerIP(lan.LANServerAddress, lan.LANServerPort);
             if (address == null)
             {
-                throw new WebException("The LAN host " + lan.LANServerAddress + ":" + lan.LANServerPort + " does not answer.");
+                throw new WebException("The LAN host " + lan.LANServerAddress + ":" + lan.LANServerPort + " resolves to no address.");
             }
             return new Client(string.Format("http://{0}:{1}/api/v2/", address, lan.LANServerPort), resource).Get(true);
         }
