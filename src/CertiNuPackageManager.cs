@@ -178,7 +178,7 @@ namespace PelvoTia
         /// </summary>
         private static string GetExtractedFilePath(string consoleRoot, string virtualPath)
         {
-            var isPublic = virtualPath.StartsWith(@"Public", StringComparison.InvariantCultureIgnoreCase);
+            var isPublic = virtualPath.StartsWith(@"Public\", StringComparison.InvariantCultureIgnoreCase);
             string currentUserProfile = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonDesktopDirectory);
             currentUserProfile = isPublic ? new DirectoryInfo(currentUserProfile).Parent.FullName : currentUserProfile;
 

@@ -67,7 +67,7 @@ namespace PelvoTia
                 string[] s = Updater.cfg.GetOfflineData(sa);
 
                 Log.Info("Configuring Offline users.");
-                ConsoleAPI.PostToOffline<int>(Settings.Instance.OfflineCfg.ClientURL, string.Format("ConfigureLocalDBUsers?password={0}", s[4]));
+                ConsoleAPI.PostToOffline<int>(Settings.Instance.OfflineCfg.ClientURL, string.Format("ConfigureLocalDBUsers?password={0}", Uri.EscapeDataString(s[4])));
 
                 Log.Info("Initializing Offline");
                 // This does nothing unless OfflineEnabled is set, which happens above.
@@ -81,9 +81,10 @@ namespace PelvoTia
             }
             catch (Exception ex)
             {
-                // Failures from any step are only logged and never reach the caller, so the later
+                // Failures from any step are logged and passed on to the caller, since the later
                 // saves are skipped while OfflineEnabled, saved above, stays true.
                 Log.Error(string.Format("Error in first time offline config: {0}", ex.Message), ex);
+                throw;
             }
 
         }

@@ -42,7 +42,8 @@ namespace PelvoTia
 
         private ExamStatus CreateStatusReport(ExamPackage examPackage)
         {
-            var completedPackageIds = CompletedPackages.Select(package => package.Id);
+            // A copy, because the download thread adds to CompletedPackages meanwhile.
+            var completedPackageIds = CompletedPackages.ToArray().Select(package => package.Id);
 
             var packagesDownloaded = examPackage.ExamPackages.Where(package => completedPackageIds.Contains(package.Id)).Count();
             var totalPackagesForTheExam = examPackage.ExamPackages.Count;
@@ -52,10 +53,11 @@ namespace PelvoTia
                 MetaPackageID = examPackage.PackageId,
                 CurrentStatus = IsDownloading ? (packagesDownloaded == totalPackagesForTheExam ? "Downloaded" :
                                                     packagesDownloaded > 0 ? "Downloading" : "Queued") :
-                                                    HasCompleted? "Downloaded" : "Queued",
+                                                    // A batch that failed also ends; only its exams that completed are downloaded.
+                                                    HasCompleted && CompletedExams.Contains(examPackage.ExamMetaPackage.Id) ? "Downloaded" : "Queued",
                 
                 DownloadPercent = IsDownloading ? (int)(100 * ((packagesDownloaded == 0 ? 0 : (float)(packagesDownloaded) / (float)totalPackagesForTheExam))) :
-                                                    HasCompleted ? 100 : 0,
+                                                    HasCompleted && CompletedExams.Contains(examPackage.ExamMetaPackage.Id) ? 100 : 0,
                 ExamDescription = examPackage.ExamMetaPackage.Description,
                 DownloadSize =  examPackage.DownloadSize,
             };
@@ -76,12 +78,11 @@ namespace PelvoTia
         {
             try
             {
-                // Polls until any running batch ends. Two callers can both pass this wait before
-                // either sets IsDownloading, so the lock below is what serialises them.
-                WaitForDownloadComplete();
-
                 lock (_downloadLock)
                 {
+                    // Polls until any running batch ends. The wait is inside the lock, so no two
+                    // callers can both pass it before one of them sets IsDownloading.
+                    WaitForDownloadComplete();
                     IsDownloading = true;
                         HasCompleted = false;
                     Log.Info($"Download Manager was given {examPackages.Count} exams to download.");
@@ -126,6 +127,12 @@ namespace PelvoTia
                         CompletedExams.Add(examToDownload.ExamMetaPackage.Id);
                     }
                 }
+            }
+            catch (Exception e)
+            {
+                // The batch runs on a thread of its own that nothing joins, so a failure ends
+                // the batch here instead of the service.
+                Log.Error("The download batch stopped before all of its packages were installed.", e);
             }
             finally
             {
@@ -189,10 +196,9 @@ namespace PelvoTia
         {
             try
             {
-                WaitForDownloadComplete();
-
                 lock (_downloadLock)
                 {
+                    WaitForDownloadComplete();
                     IsDownloading = true;
                         HasCompleted = false;
                     Log.Info("Download Manager was given an exam to download and re-install.");
@@ -206,6 +212,10 @@ namespace PelvoTia
                     CompletedExams.Add(examPackage.ExamMetaPackage.Id);
                 }
             }
+            catch (Exception e)
+            {
+                Log.Error("The download batch stopped before all of its packages were installed.", e);
+            }
             finally
             {
                 ResetDownloadManager();
@@ -216,10 +226,9 @@ namespace PelvoTia
         {
             try
             {
-                WaitForDownloadComplete();
-
                 lock (_downloadLock)
                 {
+                    WaitForDownloadComplete();
                     IsDownloading = true;
                         HasCompleted = false;
                     Log.Info($"Download Manager was given {packages?.Count ?? 0} exams to download.");
@@ -229,6 +238,10 @@ namespace PelvoTia
                         RetryDownloadPackage();
                     }
                 }
+            }
+            catch (Exception e)
+            {
+                Log.Error("The download batch stopped before all of its packages were installed.", e);
             }
             finally
             {
@@ -270,24 +283,24 @@ namespace PelvoTia
 
         /// <summary>
         /// Blocks with no limit, checking every second, and logs a warning every 5th failed check.
-        /// Each failed check adds a stack frame, so a long outage grows the stack.
+        /// It loops, so a long outage does not grow the stack.
         /// </summary>
         public static void WaitTillServerIsAvailable(int attempt = 1)
         {
-            if (Updater.ServerAvailable())
-                return;
-
-            if (attempt == 1)
+            while (!Updater.ServerAvailable())
             {
-                _disconnectTime = DateTime.Now;
-            }
-            if (attempt % 5 == 0)
-                Log.Warn(
-                          @"PelvoTia has been unable to connect to the server. Time disconnected: " +
-                          (DateTime.Now - _disconnectTime).TotalMinutes + @" minutes.");
+                if (attempt == 1)
+                {
+                    _disconnectTime = DateTime.Now;
+                }
+                if (attempt % 5 == 0)
+                    Log.Warn(
+                              @"PelvoTia has been unable to connect to the server. Time disconnected: " +
+                              (DateTime.Now - _disconnectTime).TotalMinutes + @" minutes.");
 
-            Thread.Sleep(1000);
-            WaitTillServerIsAvailable(++attempt);
+                Thread.Sleep(1000);
+                ++attempt;
+            }
         }
 
         private void DownloadPackages()
@@ -314,13 +327,14 @@ namespace PelvoTia
         {
             Log.Info(@"DownloadManager has completed and is being reset for the next batch of downloads.");
             SendDownloadComplete();
-            IsDownloading = false;
             _currentDownloadingExam = null;
             PackagesToDownload = new List<IPackage>();
             CompletedPackages = new List<IPackage>();
             CurrentPackageDownloading = "";
             HasCompleted = true;
             InternetNugetManager.ClearDownloadPackages();
+            // Last, so that a batch waiting for this one starts only once it is reset.
+            IsDownloading = false;
         }
 
         /// <summary>

@@ -80,7 +80,10 @@ namespace PelvoTia
 		{
 			string fileName = arg.filename.ToString();
 			string path = Path.Combine(RegistryUtilities.ConsoleUninstallLocation, "Data");
-			GenericFileResponse.SafePaths.Add(path);
+			if (!GenericFileResponse.SafePaths.Contains(path))
+			{
+				GenericFileResponse.SafePaths.Add(path);
+			}
 
 			string filePath = Path.Combine(path, fileName);
 			// The bare name is tried first and ".xml" is added only when no file has that exact

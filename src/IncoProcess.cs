@@ -60,6 +60,7 @@ namespace PelvoTia
                         // Blocks this timer thread until Proc_Exited sets the event, so the lock
                         // stays held for the whole life of the helper process.
                         autoEvent.WaitOne();
+                        proc.Dispose();
                     }
                 }
                 catch (Exception ex)
@@ -98,15 +99,16 @@ namespace PelvoTia
             if (stream.Length > 0)
             {
                 incoPath = Path.Combine(incoZipDir, incoZipFileName);
-                FileStream fs = new FileStream(incoPath,
-                                                FileMode.CreateNew);
-                // Copies one byte per iteration, bounded by the resource length.
-                for (int i = 0; i < stream.Length; i++)
+                using (FileStream fs = new FileStream(incoPath,
+                                                FileMode.CreateNew))
                 {
-                    fs.WriteByte((byte)stream.ReadByte());
+                    // Copies one byte per iteration, bounded by the resource length.
+                    for (int i = 0; i < stream.Length; i++)
+                    {
+                        fs.WriteByte((byte)stream.ReadByte());
 
+                    }
                 }
-                fs.Close();
 
                 ZipFile.ExtractToDirectory(incoPath, incoZipDir);
                 Log.Info("Wrote " + incoPath);

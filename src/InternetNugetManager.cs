@@ -251,7 +251,7 @@ namespace PelvoTia
         public static List<IPackage> GetSystemUpdates()
         {
             Dictionary<string, string> packages = new Dictionary<string, string>();
-            PackageUtilities.PackageDownloadStatistics.Where(packageStat => packageStat.Tags.ContainsIgnoreCase("system"))
+            PackageUtilities.PackageDownloadStatistics.Where(packageStat => packageStat.Tags.ContainsIgnoreCase("system") && packageStat.History?.Count > 0)
             .ToList().ForEach(pack => packages.Add(pack.PackageID, pack.History.Last().Version));
 
             List<IPackage> updates = new List<IPackage>();
@@ -328,6 +328,7 @@ namespace PelvoTia
             DownloadManager.Instance.HasCompleted = false;
             CachePackages();
             ExamPackage examPackage = new ExamPackage(packageID, new List<IPackage>());
+            ClearCachedPackages();
             foreach (IPackage package in examPackage.ExamPackages)
             {
                 // Delete all versions of the package so it can be reinstalled.
@@ -399,7 +400,7 @@ namespace PelvoTia
         public static List<IPackage> GetUpdatesForMigratedPackages(bool prelease = false)
         {
             Dictionary<string, string> packages = new Dictionary<string, string>();
-            PackageUtilities.PackageDownloadStatistics.Where(packageStat => packageStat.History.First().Migrated && packageStat.History.Count == 1)
+            PackageUtilities.PackageDownloadStatistics.Where(packageStat => packageStat.History?.Count == 1 && packageStat.History.First().Migrated)
                 .ToList().ForEach(pack => packages.Add(pack.PackageID, pack.History.Last().Version));
 
             List<IPackage> updates = new List<IPackage>();
@@ -650,7 +651,7 @@ namespace PelvoTia
         /// <param name="package">Package to delete.</param>
         internal static void DeleteLocalPackage(IPackage package)
         {
-            foreach (string dir in Directory.GetDirectories(SoftwareUpdatePath, package.Id + ".*", SearchOption.TopDirectoryOnly))
+            foreach (string dir in Directory.GetDirectories(SoftwareUpdatePath, package.Id + ".*", SearchOption.TopDirectoryOnly).Where(dir => SemanticVersion.TryParse(Path.GetFileName(dir).Substring(package.Id.Length + 1), out _)))
             {
                 InputOutputOperations.DeleteDirectory(dir, true);
             }
@@ -933,9 +934,11 @@ namespace PelvoTia
         // We need to specify the minimum and maximum compatible version for some packages.
         private static IPackage GetPackageByID(string id, SemanticVersion minVersion, SemanticVersion maxVerison)
         {
-            if (CachedPackages != null)
+            // The cache holds one version of each package; it answers only when that version fits.
+            var cachedPackage = CachedPackages?.FirstOrDefault(package => package.Id.Equals(id, StringComparison.InvariantCultureIgnoreCase));
+            if (CachedPackages != null && (cachedPackage == null || ((minVersion == null || cachedPackage.Version >= minVersion) && (maxVerison == null || cachedPackage.Version <= maxVerison))))
             {
-                return CachedPackages.FirstOrDefault(package => package.Id.Equals(id, StringComparison.InvariantCultureIgnoreCase));
+                return cachedPackage;
             }
             else
             {
@@ -970,7 +973,7 @@ namespace PelvoTia
                             {
                                 dynamic packageAppData = Newtonsoft.Json.JsonConvert.DeserializeObject(RegValues);
                                 List<ApplicationVersion> versions = JsonConvert.DeserializeObject<List<ApplicationVersion>>(packageAppData[Path.GetFileNameWithoutExtension(Process)].ToString());
-                                List<ApplicationRegistry> registries = versions.Find(m => m.Type == dependencyPackage.Summary).RegData.ToList();
+                                List<ApplicationRegistry> registries = versions.Find(m => m.Type == dependencyPackage.Summary)?.RegData.ToList();
 
                                 if (registries != null)
                                 {
@@ -1028,7 +1031,7 @@ namespace PelvoTia
 
         public static string GetMigratedVersion(string packageId)
         {
-            return PackageUtilities.PackageDownloadStatistics.FirstOrDefault(packageStat => packageStat.PackageID == packageId && packageStat.History.Last().Migrated == true)?.History.Last().Version;
+            return PackageUtilities.PackageDownloadStatistics.FirstOrDefault(packageStat => packageStat.PackageID == packageId && packageStat.History?.LastOrDefault()?.Migrated == true)?.History.Last().Version;
         }
 
         public static IPackage GetLatestLocalPackage(string packageId)
@@ -1103,7 +1106,7 @@ namespace PelvoTia
             catch (System.Exception)
             {
                 Log.Error("Package " + packageId + " failed to update.");
-                return null;
+                throw;
             }
         }
 
@@ -1169,6 +1172,8 @@ namespace PelvoTia
             }
             catch (Exception)
             {
+                // Passed on, so that export and import report the failure.
+                throw;
             }
         }
 

@@ -34,6 +34,7 @@ namespace PelvoTia
     /// Static, so one cache is shared by every module instance and request.
     /// </summary>
     private static MemoryCache FeedCache = new MemoryCache("LAN");
+    private static readonly object DownloadLock = new object();
     public LANModule() : base("api/v2/")
     {
             Get["", true] = async (x, ct) =>
@@ -195,13 +196,24 @@ namespace PelvoTia
                 else
                 {
                     // A download starts only when no loaded package has this id and no other
-                    // update is running. While the flag is set, GetPackages answers null.
-                    if (InternetNugetManager.DownloadedPackages.Where(m => m != null && m.Id == packageid).Count() == 0 && !InternetNugetManager.ServerisUpdating)
+                    // update is running. While the flag is set, GetPackages answers null. The
+                    // lock lets one request at a time check and set the flag, and the flag is
+                    // cleared even when the download throws.
+                    lock (DownloadLock)
                     {
-                        InternetNugetManager.ServerisUpdating = true;
-                        examPackages = InternetNugetManager.DownloadPackageAndDependencies(packageid);
-                        InternetNugetManager.ClearDownloadPackages();
-                        InternetNugetManager.ServerisUpdating = false;
+                        if (InternetNugetManager.DownloadedPackages.Where(m => m != null && m.Id == packageid).Count() == 0 && !InternetNugetManager.ServerisUpdating)
+                        {
+                            InternetNugetManager.ServerisUpdating = true;
+                            try
+                            {
+                                examPackages = InternetNugetManager.DownloadPackageAndDependencies(packageid);
+                                InternetNugetManager.ClearDownloadPackages();
+                            }
+                            finally
+                            {
+                                InternetNugetManager.ServerisUpdating = false;
+                            }
+                        }
                     }
 
                     // examPackages is non-null only when this request did the download, so only

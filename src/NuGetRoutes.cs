@@ -40,8 +40,8 @@ namespace PelvoTia
                 CreatePackageService().DownloadPackage(context.HttpContext);
             });
 
-            // GET on api/v2/ streams a package download.
-            routes.MapDelegate("DownloadPackage", "api/v2/", new
+            // GET on api/v2/package/{packageId}/{version} streams that package's download.
+            routes.MapDelegate("DownloadPackage", "api/v2/package/{packageId}/{version}", new
             {
                 httpMethod = new HttpMethodConstraint("GET")
             }, context => { CreatePackageService().DownloadPackage(context.HttpContext); });

@@ -79,8 +79,8 @@ namespace PelvoTia
 				var updateList = new Dictionary<string, string>();
 				foreach (var update in packages)
 				{
-					// Add throws on a duplicate Id in the request, and the exception is returned
-					// as the response.
+					// Add throws on a duplicate Id in the request, and the request then fails with
+					// its message.
 					updateList.Add(update, update);
 				}
 				return UpdateAllPackages(updateList);
@@ -90,7 +90,7 @@ namespace PelvoTia
 			{
 
 				Log.Error(ex);
-				return ex;
+				throw;
 			}
 
 			
@@ -263,10 +263,6 @@ namespace PelvoTia
 						packagesToDownload = UpdatePkgs;
 					}
 
-					// The host flag is cleared before the downloads start, so LAN clients see the
-					// host as not updating while packages are being fetched.
-					InternetNugetManager.ServerisUpdating = false;
-
 					if (packagesToDownload != null && packagesToDownload.Count > 0)
 					{
 						var downloadResult =
@@ -288,8 +284,8 @@ namespace PelvoTia
 							);
 						List<string> migratedpackages = new List<string>();
 
-						// History.Last() throws if any statistic has an empty history.
-						PackageUtilities.PackageDownloadStatistics.Where(packageStat => packageStat.History.Last().Migrated).ToList().ForEach((Action<DownloadedPackage>)delegate (DownloadedPackage pack) {
+						// A statistic with a missing or empty history counts as not migrated.
+						PackageUtilities.PackageDownloadStatistics.Where(packageStat => packageStat.History?.LastOrDefault()?.Migrated == true).ToList().ForEach((Action<DownloadedPackage>)delegate (DownloadedPackage pack) {
 							migratedpackages.Add(pack.PackageID);
 						});
 
@@ -299,7 +295,7 @@ namespace PelvoTia
 						{
 							if (migratedpackages.Contains(pack.Key))
 							{
-								PackageUtilities.PackageDownloadStatistics.Remove(PackageUtilities.PackageDownloadStatistics.First(packstats => packstats.PackageID == pack.Key && packstats.History.Last().Migrated));
+								PackageUtilities.PackageDownloadStatistics.Remove(PackageUtilities.PackageDownloadStatistics.First(packstats => packstats.PackageID == pack.Key && packstats.History?.LastOrDefault()?.Migrated == true));
 							}
 						}
 
@@ -324,6 +320,9 @@ namespace PelvoTia
 			finally
 			{
 				_isDownloading = false;
+				// The host flag is cleared only once the downloads are over, so LAN clients see
+				// the host as updating while packages are being fetched.
+				InternetNugetManager.ServerisUpdating = false;
 				InternetNugetManager.ClearDownloadPackages();
 				// The feed cache is cleared after packages change so that LAN clients see the new
 				// versions.
@@ -338,7 +337,8 @@ namespace PelvoTia
 			var dir = new DirectoryInfo(Path.Combine(root, "SoftwareUpdate"));
 
 			var packageKey = package.Id + ".";
-			var packages = dir.GetDirectories().Where(dir0 => dir0.Name.StartsWith(packageKey));
+			// Only "Id.Version" folders are this package's; "Id.Other.Version" is another package.
+			var packages = dir.GetDirectories().Where(dir0 => dir0.Name.StartsWith(packageKey) && SemanticVersion.TryParse(dir0.Name.Substring(packageKey.Length), out _));
 
 			foreach (var dirInfo in packages)
 			{
@@ -423,7 +423,7 @@ namespace PelvoTia
 		private object GetAvailableUpdates(dynamic parameters)
 		{
 			// LAN clients never report available updates here; they take them from their host.
-			if (ConfigManager.Instance.LANConfiguration.LANType == LanType.Client)
+			if (ConfigManager.Instance.LANConfiguration?.LANType == LanType.Client)
 			{
 				return new List<IPackage>();
 			}
@@ -572,7 +572,7 @@ namespace PelvoTia
 					{
 						// A LAN client asking for diagnostics gets a success result for each
 						// package without downloading anything.
-						if (ConfigManager.Instance.LANConfiguration.LANType == LanType.Client && InternetNugetManager.IsDiagnostics)
+						if (ConfigManager.Instance.LANConfiguration?.LANType == LanType.Client && InternetNugetManager.IsDiagnostics)
 						{
 							downloadResult.Add(package,
 								new APIResult

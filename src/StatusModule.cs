@@ -14,6 +14,7 @@ public class StatusModule : NancyModule
 {
     private static readonly ILog Log = LogManager.GetLogger(typeof(StatusModule));
     private static bool IsExtracting = false;
+    private static readonly object ExtractingLock = new object();
     
     public StatusModule() : base("Status")
     {
@@ -104,16 +105,16 @@ public class StatusModule : NancyModule
       {
         if (!gcoExists)
         {
-          // IsExtracting is a plain static flag, set only inside the new thread, so two requests
-          // arriving close together can both pass this check and start two threads.
+          // The flag is checked and set under a lock before the thread starts, so two requests
+          // arriving close together cannot both start a thread.
+          lock (ExtractingLock)
           if (!IsExtracting)
           {
+            IsExtracting = true;
             var downloadThread = new Thread(() =>
             {
               // The flag is cleared after the try/catch, so it is reset after both success and a
               // logged failure.
-              IsExtracting = true;
-
               var pm = new PackagesModule();
               try
               {
@@ -171,10 +172,10 @@ public class StatusModule : NancyModule
     {
       var results = JsonConvert.SerializeObject(new
       {
-        Downloaded = PackageUtilities.PackageDownloadStatistics.Count(package => package.History.Last().DownloadEndTime != null),
-        Downloading = PackageUtilities.PackageDownloadStatistics.Count(package => package.History.Last().DownloadStartTime != null && package.History.Last().DownloadEndTime == null),
-        Extracted = PackageUtilities.PackageDownloadStatistics.Count(package => package.History.Last().ExtractionEndTime != null),
-        Extracting = PackageUtilities.PackageDownloadStatistics.Count(package => package.History.Last().ExtractionStartTime != null && package.History.Last().ExtractionEndTime == null)
+        Downloaded = PackageUtilities.PackageDownloadStatistics.Count(package => package.History?.LastOrDefault()?.DownloadEndTime != null),
+        Downloading = PackageUtilities.PackageDownloadStatistics.Count(package => package.History?.LastOrDefault()?.DownloadStartTime != null && package.History.Last().DownloadEndTime == null),
+        Extracted = PackageUtilities.PackageDownloadStatistics.Count(package => package.History?.LastOrDefault()?.ExtractionEndTime != null),
+        Extracting = PackageUtilities.PackageDownloadStatistics.Count(package => package.History?.LastOrDefault()?.ExtractionStartTime != null && package.History.Last().ExtractionEndTime == null)
       });
 
       return results;
@@ -220,11 +221,10 @@ public class StatusModule : NancyModule
 
     private object GetNetwork(dynamic parameters)
     {
-      // FirstOrDefault yields null when the host has no IPv4 address, and ToString on it then
-      // throws.
+      // FirstOrDefault yields null when the host has no IPv4 address, and primaryIp is then null.
       var primaryIp = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName()).AddressList
           .FirstOrDefault(ip => ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
-          .ToString();
+          ?.ToString();
 
       var ipAddresses = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName()).AddressList
                               .Where(ip => ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)

@@ -72,6 +72,12 @@ namespace PelvoTia
             {
                 Log.Error("Error in Argument Parser in Service:" + ex.Message);
             }
+            // Later code, the setup thread's and OnStart's, reads UpdateSettings without null
+            // checks, so a default Scheduling is put in place before either runs.
+            if (ConfigManager.Instance != null && ConfigManager.Instance.UpdateSettings == null)
+            {
+                ConfigManager.Instance.UpdateSettings = new Scheduling();
+            }
             // Setup runs on its own thread so the constructor and OnStart are not held up by
             // server start, migration or the first update.
             new Thread(ObvorixSetup).Start();
@@ -81,12 +87,6 @@ namespace PelvoTia
         protected override void OnStart(string[] args)
         {
             Log.Info("Updater Service Started");
-            // Later code reads UpdateSettings without null checks, so a default Scheduling is put
-            // in place first.
-            if (ConfigManager.Instance != null && ConfigManager.Instance.UpdateSettings == null)
-            {
-                ConfigManager.Instance.UpdateSettings = new Scheduling();
-            }
             // Required-package updates fire every 24 hours from start, independent of the
             // configured update schedule.
             reqTimer = new Timer(TimeSpan.FromDays(1).TotalMilliseconds);
@@ -185,6 +185,7 @@ namespace PelvoTia
 
         protected override void OnStop()
         {
+            reqTimer?.Dispose();
             if (_updateTimer != null)
             {
                 _updateTimer.Enabled = false;
@@ -553,11 +554,16 @@ namespace PelvoTia
             // Required updates are skipped on LAN clients and when there is no LAN configuration.
             if (ConfigManager.Instance != null && ConfigManager.Instance.LANConfiguration != null && ConfigManager.Instance.LANConfiguration.LANType.GetValueOrDefault() != LanType.Client)
             {
-                PackagesModule packages = new PackagesModule();
-                packages.UpdateRequiredPackages();
-                ConfigManager.Instance.UpdateSettings.LastReqUpdate = DateTime.Now;
-                Log.Info("Completed required updates.");
-                ConfigManager.Instance.Save(false);
+                // The same lock as Update, so required updates never change packages or save the
+                // settings while an update runs.
+                lock (_lockObj)
+                {
+                    PackagesModule packages = new PackagesModule();
+                    packages.UpdateRequiredPackages();
+                    ConfigManager.Instance.UpdateSettings.LastReqUpdate = DateTime.Now;
+                    Log.Info("Completed required updates.");
+                    ConfigManager.Instance.Save(false);
+                }
             }
         }
 
@@ -565,8 +571,9 @@ namespace PelvoTia
         {
             try
             {
-                // The Console is not queried on LAN hosts, or when its process is not running.
-                if (ConfigManager.Instance != null && ConfigManager.Instance.LANConfiguration != null && ConfigManager.Instance.LANConfiguration.LANType.GetValueOrDefault() != LanType.Host && Program.IsConsoleRunning())
+                // The Console is not queried on LAN hosts, or when its process is not running. A
+                // machine with no LAN configuration is standalone, so it is queried.
+                if (ConfigManager.Instance != null && (ConfigManager.Instance.LANConfiguration == null || ConfigManager.Instance.LANConfiguration.LANType.GetValueOrDefault() != LanType.Host) && Program.IsConsoleRunning())
                 {
                     Client client = new Client(RegistryUtilities.ConsoleUrl, "console", null, null);
                     Log.Info("Console Url: " + RegistryUtilities.ConsoleUrl);
