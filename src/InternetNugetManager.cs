@@ -934,7 +934,7 @@ namespace PelvoTia
         // We need to specify the minimum and maximum compatible version for some packages.
         private static IPackage GetPackageByID(string id, SemanticVersion minVersion, SemanticVersion maxVerison)
         {
-            // The cache holds one version of each package; it answers only when that version fits.
+            // The cache holds the latest versions; it answers only when its version fits the range.
             var cachedPackage = CachedPackages?.FirstOrDefault(package => package.Id.Equals(id, StringComparison.InvariantCultureIgnoreCase));
             if (CachedPackages != null && (cachedPackage == null || ((minVersion == null || cachedPackage.Version >= minVersion) && (maxVerison == null || cachedPackage.Version <= maxVerison))))
             {

@@ -551,8 +551,9 @@ namespace PelvoTia
 
         public static void ReqUpdate()
         {
-            // Required updates are skipped on LAN clients and when there is no LAN configuration.
-            if (ConfigManager.Instance != null && ConfigManager.Instance.LANConfiguration != null && ConfigManager.Instance.LANConfiguration.LANType.GetValueOrDefault() != LanType.Client)
+            // Required updates are skipped on LAN clients. A machine with no LAN configuration is
+            // standalone, so it takes them.
+            if (ConfigManager.Instance != null && (ConfigManager.Instance.LANConfiguration == null || ConfigManager.Instance.LANConfiguration.LANType.GetValueOrDefault() != LanType.Client))
             {
                 // The same lock as Update, so required updates never change packages or save the
                 // settings while an update runs.

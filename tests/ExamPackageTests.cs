@@ -21,6 +21,7 @@ namespace PelvoTia.Tests
             Feeds.Make(feed, "ITS_SB", "1.0.0.1", tags: "System", files: "gco/readme.txt");
             foreach (var id in new[] { "ExamE", "ExamF" }) Feeds.Make(feed, id, "1.0.0", dependencies: "Shared:1.0.0");
             Feeds.Make(feed, "SharedPlus", "1.0.0");
+            Feeds.Make(feed, "ExamF.Extra", "1.0.0");
             Feeds.Make(feed, "SharedPQ", "1.0.0");
             foreach (var id in new[] { "ExamP", "ExamQ" }) Feeds.Make(feed, id, "1.0.0", dependencies: "SharedPQ:1.0.0");
             Feeds.Make(feed, "SharedGH", "1.0.0");
@@ -128,13 +129,42 @@ namespace PelvoTia.Tests
         [Fact]
         public void ReinstallExamPutsBackDeletedContentAndLeavesOtherPackages()
         {
-            _service.Post("Packages/downloadWait", ExamFeedService.DownloadBody("ExamF", "SharedPlus"));
+            _service.Post("Packages/downloadWait", ExamFeedService.DownloadBody("ExamF", "SharedPlus", "ExamF.Extra"));
             var content = Path.Combine(Exams, "ExamF", "ExamF.txt");
             File.Delete(content);
 
             Assert.Equal("\"Downloading Packages\"", _service.Get("Packages/ReinstallExam/ExamF"));
             ServiceInstance.WaitFor(() => File.Exists(content), "ExamF's content");
+            _fixture.WaitForDownloads("ExamF");
             Assert.Equal("true", _service.Post("Packages/isexaminstalled", "[\"SharedPlus\"]"));
+            Assert.Equal("true", _service.Post("Packages/isexaminstalled", "[\"ExamF.Extra\"]"));
+
+            // Lookups after the reinstall see the feed as it is now.
+            File.Delete(Path.Combine(_service.Feed, "ExamF.1.0.0.nupkg"));
+            Feeds.Make(_service.Feed, "ExamF", "1.1.0", dependencies: "Shared:1.0.0");
+            Assert.Equal("true", _service.Post("Packages/updateexamavailable", "\"ExamF\""));
+        }
+
+        [Fact]
+        public void ABatchWithAnExamThatCannotBeInstalledEndsAndTheServiceGoesOn()
+        {
+            using (var service = new ServiceInstance())
+            {
+                Feeds.Make(service.Feed, "GoodX", "1.0.0");
+                Feeds.Make(service.Feed, "FailX", "1.0.0");
+                // A file stands where FailX's folder must go, so every attempt to install it fails.
+                File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(service.Install, "Exams")).FullName, "FailX"), "");
+                service.Start();
+                service.WaitForLog("Update Ended", 2);
+
+                service.Post("Packages/download", ExamFeedService.DownloadBody("GoodX", "FailX"));
+                service.WaitForLog("Unable to download or install all system and exam packages", seconds: 180);
+                JObject status = null;
+                ServiceInstance.WaitFor(() => !(bool)(status = JObject.Parse(service.Get("Status/currentDownload")))["IsDownloading"], "the batch to end");
+                Func<string, string> state = exam => (string)status["ExamStatusReport"].Single(report => (string)report["MetaPackageID"] == exam)["CurrentStatus"];
+                Assert.Equal("Downloaded", state("GoodX"));
+                Assert.Equal("Queued", state("FailX"));
+            }
         }
 
         [Fact]
@@ -178,6 +208,12 @@ namespace PelvoTia.Tests
             var exam = "ExamC|" + registryData + "|proc.exe";
             var results = JObject.Parse(_service.Post("Packages/downloadWait", ExamFeedService.DownloadBody(exam)));
             Assert.DoesNotContain("BrowserDep", results[exam]["Data"].Select(package => (string)package["Id"]));
+
+            // Registry data with no entry for the dependency's application skips the dependency.
+            var otherExam = "ExamC|" + JsonConvert.SerializeObject(new Dictionary<string, object> { ["proc"] = new[] { new { Type = "Other", RegData = new object[0] } } }) + "|proc.exe";
+            results = JObject.Parse(_service.Post("Packages/downloadWait", ExamFeedService.DownloadBody(otherExam)));
+            Assert.Equal(0, (int)results[otherExam]["StatusInfo"]["ErrorCode"]);
+            Assert.DoesNotContain("BrowserDep", results[otherExam]["Data"].Select(package => (string)package["Id"]));
 
             File.WriteAllText(Path.Combine(application, "proc.exe"), "");
             results = JObject.Parse(_service.Post("Packages/downloadWait", ExamFeedService.DownloadBody(exam)));
@@ -228,6 +264,13 @@ namespace PelvoTia.Tests
             Assert.Equal("VExam", toDownload(new[] { InProcess.Package("VDep", "1.0.0") }));
             Assert.Equal("VDep,VExam", toDownload(new[] { InProcess.Package("VDep", "0.9.0") }));
             Assert.Equal("", toDownload(new[] { InProcess.Package("VDep", "2.0.0"), InProcess.Package("VExam", "1.0.0") }));
+
+            // Each exam takes the version of a dependency that it pins, whichever one the cache holds.
+            foreach (var version in new[] { "1.0.0", "2.0.0", "3.0.0" }) Feeds.Make(InProcess.Feed, "PinDep", version);
+            Feeds.Make(InProcess.Feed, "PinExam1", "1.0.0", dependencies: "PinDep:[1.0.0]");
+            Feeds.Make(InProcess.Feed, "PinExam2", "1.0.0", dependencies: "PinDep:[2.0.0]");
+            var exams = (List<ExamPackage>)InProcess.Call(typeof(InternetNugetManager), "GetExamPackages", null, new List<string> { "PinExam1", "PinExam2" });
+            Assert.Equal(new[] { "1.0.0", "2.0.0" }, exams.Select(exam => exam.ExamPackages.Single(package => package.Id == "PinDep").Version.ToString()));
         }
 
         [Fact]

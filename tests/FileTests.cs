@@ -101,6 +101,9 @@ namespace PelvoTia.Tests
                 Assert.Equal("true", _service.Post("Packages/exportupdates", "\"" + folder + "\""));
                 Assert.True(File.Exists(Path.Combine(folder, "SoftwareUpdate", "FExam.1.0.0", "FExam.1.0.0.nupkg")));
                 Assert.False(Directory.Exists(Path.Combine(folder, "SoftwareUpdate", "Compass.1.0.0.9")));
+                var blocked = Path.Combine(_service.Root, "blocked");
+                File.WriteAllText(blocked, "");
+                Assert.Equal("false", _service.Post("Packages/exportupdates", "\"" + blocked + "\""));
 
                 File.Copy(Path.Combine(_service.Install, "SoftwareUpdate", "Compass.1.0.0.9", "Compass.1.0.0.9.nupkg"), Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "SoftwareUpdate", "Compass.1.0.0.9")).FullName, "Compass.1.0.0.9.nupkg"));
                 Assert.Equal("true", empty.Post("Packages/importupdates", "\"" + folder + "\""));

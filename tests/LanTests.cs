@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
 using NuGet;
@@ -27,7 +28,29 @@ namespace PelvoTia.Tests
             var port = ServiceInstance.FreePort();
             var feedUrl = "http://127.0.0.1:" + port + "/api/v2";
             var web = new WebClient();
-            using (var host = new ServiceInstance(Lan(1, port)))
+            // The host's metrics server notes whether the host says it is updating when it uploads.
+            var updatingAtUpload = new List<string>();
+            var metrics = new HttpListener();
+            var metricsUrl = "http://localhost:" + ServiceInstance.FreePort() + "/";
+            metrics.Prefixes.Add(metricsUrl);
+            metrics.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var context = metrics.GetContext();
+                        lock (updatingAtUpload) updatingAtUpload.Add(new WebClient().DownloadString(feedUrl + "/ServerIsUpdating"));
+                        context.Response.Close();
+                    }
+                }
+                catch (Exception)
+                {
+                    // The listener was stopped.
+                }
+            }) { IsBackground = true }.Start();
+            using (var host = new ServiceInstance(Lan(1, port) + (settings => settings["ServerUrls"]["ConsoleAPIUrl"] = metricsUrl)))
             using (var client = new ServiceInstance(Lan(2, port, "00:00:02")))
             {
                 Feeds.Make(host.Feed, "ITS_SB", "1.0.0.1", tags: "System", files: "gco/gco.txt");
@@ -49,6 +72,10 @@ namespace PelvoTia.Tests
                 Assert.Equal(new[] { "ExamA", "ITS_SB", "Shared" }, packages.Root.Elements().Where(e => e.Name.LocalName == "entry").Select(e => e.Elements().First(t => t.Name.LocalName == "title").Value).OrderBy(id => id));
                 var examB = web.DownloadString(feedUrl + "/FindPackagesById()?id='ExamB'");
                 Assert.Contains("<d:Dependencies>Shared:[1.0.0, ):</d:Dependencies>", examB);
+                // A requested package that fails to download leaves the host not updating.
+                File.WriteAllText(Path.Combine(host.Feed, "Broken.1.0.0.nupkg"), "not a package");
+                web.DownloadString(feedUrl + "/FindPackagesById()?id='Broken'");
+                File.Delete(Path.Combine(host.Feed, "Broken.1.0.0.nupkg"));
                 var updates = web.DownloadString(feedUrl + "/GetUpdates()?packageIds='ExamA|Shared'&versions='0.9.0|1.0.0'");
                 Assert.Contains("<title>ExamA</title>", updates);
                 Assert.DoesNotContain("<title>Shared</title>", updates);
@@ -67,10 +94,13 @@ namespace PelvoTia.Tests
 
                 File.Delete(Path.Combine(host.Feed, "ExamA.1.0.0.nupkg"));
                 Feeds.Make(host.Feed, "ExamA", "1.1.0", dependencies: "Shared:1.0.0", files: "Exams/ExamA/a/b.txt");
+                lock (updatingAtUpload) updatingAtUpload.Clear();
                 host.Post("Packages/update", "");
+                lock (updatingAtUpload) Assert.Contains("{\"d\":\"True\"}", updatingAtUpload);
                 Assert.Contains("<d:Version>1.1.0</d:Version>", web.DownloadString(feedUrl + "/FindPackagesById()?id='ExamA'"));
                 ServiceInstance.WaitFor(() => client.Get("Packages/updatelan") == "true" && File.Exists(examA) && ServiceInstance.ReadShared(examA).StartsWith("ExamA 1.1.0"), "the client's update");
             }
+            metrics.Stop();
         }
     }
 

@@ -104,13 +104,15 @@ namespace PelvoTia.Tests
         [Fact]
         public void UpdateRoutesListCountAndInstallNewerPackages()
         {
-            using (var service = new ServiceInstance())
+            // Settings without a LAN configuration are a standalone machine's.
+            using (var service = new ServiceInstance(settings => settings.Remove("LANConfiguration")))
             {
                 Feeds.Make(service.Feed, "ITS_SB", "1.0.0.1", tags: "System");
                 Feeds.Make(service.Feed, "UExam", "1.0.0");
+                Feeds.Make(service.Feed, "UExam.Sub", "1.0.0");
                 service.Start();
                 service.WaitForLog("Completed required updates.");
-                service.Post("Packages/downloadWait", ExamFeedService.DownloadBody("UExam"));
+                service.Post("Packages/downloadWait", ExamFeedService.DownloadBody("UExam", "UExam.Sub"));
                 Assert.Equal("0", service.Get("Status/update"));
 
                 File.Delete(Path.Combine(service.Feed, "UExam.1.0.0.nupkg"));
@@ -122,9 +124,21 @@ namespace PelvoTia.Tests
                 Assert.Equal("ITS_SB 1.0.0.2,UExam 1.0.1", ids(service.Get("Packages/availableUpdates")));
                 Assert.Equal("ITS_SB 1.0.0.2", ids(service.Get("Packages/sysupdates")));
 
+                StandIn.SetExamRunning(true);
+                try
+                {
+                    Assert.Equal("", service.Post("Packages/update", ""));
+                }
+                finally
+                {
+                    StandIn.SetExamRunning(false);
+                }
+                Assert.False(Installed(service, "UExam.1.0.1"));
+
                 Assert.Equal(new[] { "UExam" }, JObject.Parse(service.Post("Packages/updatePackageList", "[\"UExam\"]")).Properties().Select(property => property.Name));
                 Assert.True(Installed(service, "UExam.1.0.1"));
                 Assert.False(Installed(service, "ITS_SB.1.0.0.2"));
+                Assert.True(File.Exists(Path.Combine(service.Install, "Exams", "UExam.Sub", "UExam.Sub.txt")));
 
                 Assert.Equal(new[] { "ITS_SB" }, JObject.Parse(service.Post("Packages/update", "")).Properties().Select(property => property.Name));
                 Assert.True(Installed(service, "ITS_SB.1.0.0.2"));
@@ -154,10 +168,13 @@ namespace PelvoTia.Tests
                 service.Stop();
 
                 history.Single(package => (string)package["PackageID"] == "OldDep").Remove();
+                history.Add(new JObject { ["PackageID"] = "NoHistory", ["History"] = new JArray() });
                 File.WriteAllText(historyFile, history.ToString());
                 service.Start();
                 service.WaitForLog("Update Ended", 4);
                 Assert.DoesNotContain("OldDep", File.ReadAllText(historyFile));
+                Assert.Equal("0", service.Get("Status/update"));
+                Assert.Equal(0, (int)JObject.Parse(service.Get("Status/packages"))["Downloading"]);
             }
         }
 
