@@ -47,17 +47,18 @@ namespace PelvoTia
 
             var packagesDownloaded = examPackage.ExamPackages.Where(package => completedPackageIds.Contains(package.Id)).Count();
             var totalPackagesForTheExam = examPackage.ExamPackages.Count;
+            // A batch that failed also ends; only its exams that completed are downloaded.
+            var examCompleted = HasCompleted && CompletedExams.Contains(examPackage.ExamMetaPackage.Id);
 
             return new ExamStatus
             {
                 MetaPackageID = examPackage.PackageId,
                 CurrentStatus = IsDownloading ? (packagesDownloaded == totalPackagesForTheExam ? "Downloaded" :
                                                     packagesDownloaded > 0 ? "Downloading" : "Queued") :
-                                                    // A batch that failed also ends; only its exams that completed are downloaded.
-                                                    HasCompleted && CompletedExams.Contains(examPackage.ExamMetaPackage.Id) ? "Downloaded" : "Queued",
+                                                    examCompleted ? "Downloaded" : "Queued",
                 
                 DownloadPercent = IsDownloading ? (int)(100 * ((packagesDownloaded == 0 ? 0 : (float)(packagesDownloaded) / (float)totalPackagesForTheExam))) :
-                                                    HasCompleted && CompletedExams.Contains(examPackage.ExamMetaPackage.Id) ? 100 : 0,
+                                                    examCompleted ? 100 : 0,
                 ExamDescription = examPackage.ExamMetaPackage.Description,
                 DownloadSize =  examPackage.DownloadSize,
             };
